@@ -36,7 +36,7 @@ namespace BepInEx
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }
@@ -78,7 +78,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string Section, string Key), string> _values = new();
         private readonly Dictionary<(string Section, string Key), string> _descriptions = new();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             _path = configPath;
             if (!File.Exists(configPath)) return;

@@ -75,7 +75,7 @@ public sealed class PluginJobTests : IClassFixture<LoadedPlugin>, IDisposable
 
         string saved = Path.Combine(_host.Folder, "saved.cfg");
         File.WriteAllText(saved, "[Health Bar]\nBarWidth = 300\n\n[Damage Text]\nEnabled = false\n");
-        ModConfig config = new(new ConfigFile(saved, true));
+        ModConfig config = new(new ConfigFile(saved));
         Assert.Equal(300f, config.BarWidth.Value);
         Assert.False(config.DamageTextEnabled.Value);
         Assert.True(config.HealthBarEnabled.Value);
