@@ -1,6 +1,7 @@
 // Stand-in for the engine (UnityEngine): a plain scene of objects and components, not an engine.
 // Nothing is drawn. A host plays frames with Time.PlayFrame and reads the scene back with
-// Object.FindObjectsOfType.
+// Object.FindObjectsOfType. Every object carries a RectTransform, and positions are world positions
+// that a parent's move does not carry to its children.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
