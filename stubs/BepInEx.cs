@@ -19,14 +19,11 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
 
         public string Name { get; }
-
-        public string Version { get; }
     }
 
     /// <summary>Logger and Config are made from the plug-in's own BepInPlugin attribute.</summary>

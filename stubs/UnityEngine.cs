@@ -25,7 +25,6 @@ namespace UnityEngine
         /// <summary>Inside a frame the object goes at that frame's end, as in the engine; else at once.</summary>
         public static void Destroy(Object obj)
         {
-            if (obj == null) return;
             if (InFrame) DestroyedAtFrameEnd.Add(obj);
             else obj.DestroyNow();
         }
@@ -47,7 +46,6 @@ namespace UnityEngine
             InFrame = true;
             foreach (MonoBehaviour behaviour in FindObjectsOfType<MonoBehaviour>())
             {
-                if (behaviour == null) continue;
                 if (!behaviour.Started)
                 {
                     behaviour.Started = true;
