@@ -341,10 +341,10 @@ internal sealed class EnemyHealthBarDisplay : MonoBehaviour
 
     private static Image CreateImage(Transform parent, string name)
     {
-        GameObject gameObject = new(name);
-        gameObject.transform.SetParent(parent, false);
+        GameObject imageObject = new(name);
+        imageObject.transform.SetParent(parent, false);
 
-        Image image = gameObject.AddComponent<Image>();
+        Image image = imageObject.AddComponent<Image>();
         image.sprite = GetWhiteSprite();
         // Raycasts off so the bar never blocks UI clicks.
         image.raycastTarget = false;
@@ -353,10 +353,10 @@ internal sealed class EnemyHealthBarDisplay : MonoBehaviour
 
     private void CreateHealthText(Transform parent)
     {
-        GameObject gameObject = new("HealthText");
-        gameObject.transform.SetParent(parent, false);
+        GameObject textObject = new("HealthText");
+        textObject.transform.SetParent(parent, false);
 
-        _healthText = gameObject.AddComponent<TextMeshProUGUI>();
+        _healthText = textObject.AddComponent<TextMeshProUGUI>();
         _healthText.alignment = TextAlignmentOptions.Center;
         _healthText.enableAutoSizing = false;
         _healthText.raycastTarget = false;
